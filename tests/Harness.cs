@@ -66,8 +66,8 @@ namespace Security.Tests
             return folder;
         }
 
-        /// <summary>Sends one request and returns the status code and the body, errors included.</summary>
-        public static Tuple<int, string> Http(string method, string url, string body = null)
+        /// <summary>Sends one request and returns the status code, the body and the headers, errors included.</summary>
+        public static Tuple<int, string, WebHeaderCollection> Http(string method, string url, string body = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
@@ -91,7 +91,7 @@ namespace Security.Tests
             }
             using (response)
             using (var reader = new StreamReader(response.GetResponseStream()))
-                return Tuple.Create((int)response.StatusCode, reader.ReadToEnd());
+                return Tuple.Create((int)response.StatusCode, reader.ReadToEnd(), response.Headers);
         }
 
         /// <summary>Waits until the condition holds; false when the time runs out.</summary>

@@ -624,7 +624,7 @@ namespace DigitalPersonaServiceDirect
             }
         }
 
-        private static Dictionary<int, DPFP.Template> LoadTemplatesFromDatabase()
+        internal static Dictionary<int, DPFP.Template> LoadTemplatesFromDatabase()
         {
             var templates = new Dictionary<int, DPFP.Template>();
             
