@@ -21,6 +21,7 @@ namespace Security.Tests
     { ""enrollNumber"": ""1"", ""fingerIndex"": 6, ""data"": ""ANA6"", ""flag"": 1 },
     { ""enrollNumber"": ""2"", ""fingerIndex"": 0, ""data"": ""LUIS00"", ""flag"": 3 } ],
   ""records"": [
+    { ""enrollNumber"": ""2"", ""verifyMode"": 1, ""inOutMode"": 0, ""dateTime"": ""2024-02-30T08:00:00"", ""workCode"": 0 },
     { ""enrollNumber"": ""1"", ""verifyMode"": 1, ""inOutMode"": 0, ""dateTime"": ""2024-04-30T23:59:59"", ""workCode"": 0 },
     { ""enrollNumber"": ""1"", ""verifyMode"": 1, ""inOutMode"": 0, ""dateTime"": ""2024-05-01T08:05:09"", ""workCode"": 0 },
     { ""enrollNumber"": ""2"", ""verifyMode"": 15, ""inOutMode"": 1, ""dateTime"": ""2024-05-31T17:30:00"", ""workCode"": 4 },
@@ -142,6 +143,7 @@ namespace Security.Tests
             Assert.Equal(new[] { "2024-05-01 08:05:09", "2024-05-31 17:30:00" }, reply["records"].Select(r => (string)r["dateTime"]));
             Assert.Equal(JObject.Parse("{'enrollNumber':'2','verifyMode':15,'inOutMode':1,'dateTime':'2024-05-31 17:30:00','date':'2024-05-31','time':'17:30:00','workCode':4}"),
                 reply["records"][1]);
+            // The damaged record of 30 February is left out; the others still come.
             Assert.Equal(4, Send("get_attendance")["records"].Count());
         }
 

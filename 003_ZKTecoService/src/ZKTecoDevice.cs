@@ -337,9 +337,17 @@ namespace ZKTecoService
                         out year, out month, out day,
                         out hour, out minute, out second, ref workCode))
                     {
-                        // This throws if the clock returns an impossible date. The whole read then
-                        // fails through the catch, not just that record.
-                        DateTime dt = new DateTime(year, month, day, hour, minute, second);
+                        // A record with an impossible date is skipped, so the rest of the read
+                        // still comes through.
+                        DateTime dt;
+                        try
+                        {
+                            dt = new DateTime(year, month, day, hour, minute, second);
+                        }
+                        catch (ArgumentOutOfRangeException)
+                        {
+                            continue;
+                        }
                         string dateStr = dt.ToString("yyyy-MM-dd");
 
                         // Filtrar por fecha si se especificó

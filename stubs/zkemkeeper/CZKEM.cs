@@ -1,6 +1,7 @@
 // Stand-in for a ZKTeco time clock and the maker's Windows-only SDK that talks to it. It opens no
 // socket: the clock's memory is kept in a JSON file per clock, <ip>_<port>.json, in the folder named
 // by ZKTECO_DEVICES (default: the working folder). Only the members that ZKTecoService calls are here.
+// A record's date and time are kept as written ("2024-05-01T08:05:09"), so a clock can hold a damaged one.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,7 +30,7 @@ namespace zkemkeeper
                 clock = null;
                 return Fail(NoClock);
             }
-            clock = JsonConvert.DeserializeObject<Clock>(File.ReadAllText(file));
+            clock = JsonConvert.DeserializeObject<Clock>(File.ReadAllText(file), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
             return true;
         }
 
@@ -143,16 +144,16 @@ namespace zkemkeeper
             out int dwYear, out int dwMonth, out int dwDay, out int dwHour, out int dwMinute, out int dwSecond, ref int dwWorkCode)
         {
             Record record = Connected() && recordCursor < clock.Records.Count ? clock.Records[recordCursor++] : null;
-            DateTime at = record?.DateTime ?? default(DateTime);
+            int[] at = record == null ? new int[6] : Array.ConvertAll(record.DateTime.Split('-', 'T', ':'), int.Parse);
             dwEnrollNumber = record?.EnrollNumber ?? "";
             dwVerifyMode = record?.VerifyMode ?? 0;
             dwInOutMode = record?.InOutMode ?? 0;
-            dwYear = at.Year;
-            dwMonth = at.Month;
-            dwDay = at.Day;
-            dwHour = at.Hour;
-            dwMinute = at.Minute;
-            dwSecond = at.Second;
+            dwYear = at[0];
+            dwMonth = at[1];
+            dwDay = at[2];
+            dwHour = at[3];
+            dwMinute = at[4];
+            dwSecond = at[5];
             dwWorkCode = record?.WorkCode ?? dwWorkCode;
             return record != null || Fail(NoData);
         }
@@ -242,7 +243,7 @@ namespace zkemkeeper
             public string EnrollNumber { get; set; }
             public int VerifyMode { get; set; }
             public int InOutMode { get; set; }
-            public DateTime DateTime { get; set; }
+            public string DateTime { get; set; }
             public int WorkCode { get; set; }
         }
     }
