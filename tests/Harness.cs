@@ -66,11 +66,13 @@ namespace Security.Tests
             return folder;
         }
 
-        /// <summary>Sends one request and returns the status code, the body and the headers, errors included.</summary>
-        public static Tuple<int, string, WebHeaderCollection> Http(string method, string url, string body = null)
+        /// <summary>Sends one request, as a page of the origin when one is given, and returns the status code, the body and the headers, errors included.</summary>
+        public static Tuple<int, string, WebHeaderCollection> Http(string method, string url, string body = null, string origin = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
+            if (origin != null)
+                request.Headers["Origin"] = origin;
             request.Timeout = 90000;
             if (body != null)
             {

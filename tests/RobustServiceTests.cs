@@ -40,6 +40,12 @@ namespace Security.Tests
             string folder = Harness.NewFolder();
             using (Start(folder))
             {
+                // A page of another site is refused; one served from this machine is answered.
+                var foreign = Harness.Http("POST", Url + "enroll", "{}", "http://pagina.example");
+                Assert.Equal(403, foreign.Item1);
+                Assert.Null(foreign.Item3["Access-Control-Allow-Origin"]);
+                Assert.False(Directory.Exists(Path.Combine(folder, "database")));
+                Assert.Equal("http://localhost:3000", Harness.Http("GET", Url + "status", null, "http://localhost:3000").Item3["Access-Control-Allow-Origin"]);
                 string userId = Enroll();
                 Assert.NotEqual("", userId);
                 string file = Path.Combine(folder, "database", "fingerprints", "user_" + userId + "_base64.txt");

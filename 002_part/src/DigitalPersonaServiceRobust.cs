@@ -12,7 +12,9 @@ public class DigitalPersonaServiceRobust : Form
 {
     private static readonly int PORT = 8586;
     private static HttpListener httpListener;
+    // Se lee y escribe desde los hilos del pool que atienden las peticiones: siempre bajo lock
     private static Dictionary<string, string> UserTemplates = new Dictionary<string, string>();
+    private static long lastTicks;
     private static bool useSimpleMode = false;
 
     [STAThread]
@@ -155,6 +157,14 @@ public class DigitalPersonaServiceRobust : Form
 
             string response = "";
 
+            // Solo páginas servidas desde este equipo pueden usar el servicio
+            string origin = context.Request.Headers["Origin"];
+            if (origin != null && !IsAllowedOrigin(origin))
+            {
+                SendResponse(context, "{\"success\":false,\"message\":\"Origen no permitido\"}", 403);
+                return;
+            }
+
             switch (path)
             {
                 case "/enroll":
@@ -188,7 +198,11 @@ public class DigitalPersonaServiceRobust : Form
             context.Response.StatusCode = statusCode;
             context.Response.ContentLength64 = buffer.Length;
             context.Response.ContentType = "application/json";
-            context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+            string origin = context.Request.Headers["Origin"];
+            if (origin != null && IsAllowedOrigin(origin))
+            {
+                context.Response.Headers.Add("Access-Control-Allow-Origin", origin);
+            }
             context.Response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
             context.Response.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
             
@@ -198,7 +212,14 @@ public class DigitalPersonaServiceRobust : Form
         catch (Exception ex)
         {
             Console.WriteLine("[ERROR] Error enviando respuesta: " + ex.Message);
+            context.Response.Abort();
         }
+    }
+
+    private static bool IsAllowedOrigin(string origin)
+    {
+        Uri uri;
+        return Uri.TryCreate(origin, UriKind.Absolute, out uri) && uri.IsLoopback;
     }
 
     private static string HandleEnroll()
@@ -219,7 +240,7 @@ public class DigitalPersonaServiceRobust : Form
         catch (Exception ex)
         {
             Console.WriteLine("[ENROLL] Error: " + ex.Message);
-            return "{\"success\":false,\"message\":\"Error en registro: " + ex.Message.Replace("\"", "\\\"") + "\"}";
+            return "{\"success\":false,\"message\":\"Error en registro: " + ex.Message.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}";
         }
     }
 
@@ -231,7 +252,13 @@ public class DigitalPersonaServiceRobust : Form
         // Simular captura exitosa
         System.Threading.Thread.Sleep(2000);
         
-        string templateData = DateTime.Now.Ticks.ToString();
+        // Un id por registro, aunque dos lleguen en el mismo tic del reloj
+        string templateData;
+        lock (UserTemplates)
+        {
+            lastTicks = Math.Max(DateTime.Now.Ticks, lastTicks + 1);
+            templateData = lastTicks.ToString();
+        }
         string templateUserId = templateData;
         string base64Template = Convert.ToBase64String(Encoding.UTF8.GetBytes("SIMULATED_TEMPLATE_" + templateData));
         
@@ -274,7 +301,7 @@ public class DigitalPersonaServiceRobust : Form
         catch (Exception ex)
         {
             Console.WriteLine("[VERIFY] Error: " + ex.Message);
-            return "{\"success\":false,\"message\":\"Error en verificación: " + ex.Message.Replace("\"", "\\\"") + "\"}";
+            return "{\"success\":false,\"message\":\"Error en verificación: " + ex.Message.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}";
         }
     }
 
@@ -286,17 +313,20 @@ public class DigitalPersonaServiceRobust : Form
         // Simular verificación exitosa
         System.Threading.Thread.Sleep(1500);
         
-        if (UserTemplates.Count > 0)
+        lock (UserTemplates)
         {
-            // Obtener el primer usuario registrado
-            var firstUser = new List<string>(UserTemplates.Keys)[0];
-            Console.WriteLine("[VERIFY] Verificación simulada exitosa para usuario: " + firstUser);
-            return "{\"success\":true,\"message\":\"Verificación exitosa (modo simulado)\",\"userId\":\"" + firstUser + "\"}";
-        }
-        else
-        {
-            Console.WriteLine("[VERIFY] No hay usuarios registrados");
-            return "{\"success\":false,\"message\":\"No hay usuarios registrados\"}";
+            if (UserTemplates.Count > 0)
+            {
+                // Obtener el primer usuario registrado
+                var firstUser = new List<string>(UserTemplates.Keys)[0];
+                Console.WriteLine("[VERIFY] Verificación simulada exitosa para usuario: " + firstUser);
+                return "{\"success\":true,\"message\":\"Verificación exitosa (modo simulado)\",\"userId\":\"" + firstUser + "\"}";
+            }
+            else
+            {
+                Console.WriteLine("[VERIFY] No hay usuarios registrados");
+                return "{\"success\":false,\"message\":\"No hay usuarios registrados\"}";
+            }
         }
     }
 
@@ -317,7 +347,11 @@ public class DigitalPersonaServiceRobust : Form
 
     private static string HandleStatus()
     {
-        int templateCount = UserTemplates.Count;
+        int templateCount;
+        lock (UserTemplates)
+        {
+            templateCount = UserTemplates.Count;
+        }
         string mode = useSimpleMode ? "simple" : "gui";
         return "{\"success\":true,\"message\":\"Servicio activo\",\"mode\":\"" + mode + "\",\"templatesLoaded\":" + templateCount + "}";
     }
@@ -326,15 +360,20 @@ public class DigitalPersonaServiceRobust : Form
     {
         try
         {
-            UserTemplates[userId] = templateData;
             string filename = "database/fingerprints/user_" + userId + "_base64.txt";
             Directory.CreateDirectory(Path.GetDirectoryName(filename));
             File.WriteAllText(filename, templateData);
+            // Solo un template guardado en disco cuenta como registrado
+            lock (UserTemplates)
+            {
+                UserTemplates[userId] = templateData;
+            }
             Console.WriteLine("[SAVE] Template guardado: " + filename);
         }
         catch (Exception ex)
         {
             Console.WriteLine("[SAVE] Error guardando template: " + ex.Message);
+            throw;
         }
     }
 
