@@ -41,12 +41,12 @@ namespace Security.Tests
             api?.Dispose();
         }
 
-        private void Start(string data = "{}")
+        private void Start(string data = "{}", string serviceApiUrl = ApiUrl)
         {
             File.WriteAllText(dataFile, data);
             api = new Child("FingerprintApi.exe", folder, "data.json").Collect();
             Harness.WaitUntilServing(ApiUrl);
-            service = new Child("DigitalPersonaServiceDirect.exe", folder, ApiUrl, "DPFP_READER", reader).Collect();
+            service = new Child("DigitalPersonaServiceDirect.exe", folder, serviceApiUrl, "DPFP_READER", reader).Collect();
             Harness.WaitUntilServing(Url + "status");
         }
 
@@ -73,13 +73,19 @@ namespace Security.Tests
         [Fact]
         public void AnswersStatusRootOptionsAndUnknownPaths()
         {
-            Start();
+            Start("{}", "http://pos.example/api_pos/reportes/funciones_php/api.php");
             Assert.Equal("{\"status\":\"ready\",\"device\":\"connected\",\"version\":\"direct-enrollment\"}", Harness.Http("GET", Url + "status").Item2);
             Assert.Equal("{\"success\":true,\"message\":\"Service running\",\"version\":\"direct-enrollment\"}", Harness.Http("GET", Url).Item2);
-            var options = Harness.Http("OPTIONS", Url + "enroll");
+            // Pages of the API's site and of this machine are answered; a page of another site is refused.
+            var options = Harness.Http("OPTIONS", Url + "enroll", null, "http://pos.example");
             Assert.Equal(200, options.Item1);
-            Assert.Equal("*", options.Item3["Access-Control-Allow-Origin"]);
+            Assert.Equal("http://pos.example", options.Item3["Access-Control-Allow-Origin"]);
             Assert.Equal("GET, POST, OPTIONS", options.Item3["Access-Control-Allow-Methods"]);
+            Assert.Equal("http://localhost:3000", Harness.Http("OPTIONS", Url + "enroll", null, "http://localhost:3000").Item3["Access-Control-Allow-Origin"]);
+            var foreign = Harness.Http("POST", Url + "enroll", "{\"userId\":7}", "http://pagina.example");
+            Assert.Equal(403, foreign.Item1);
+            Assert.Null(foreign.Item3["Access-Control-Allow-Origin"]);
+            Assert.DoesNotContain("[ENROLL]", service.Output);
             var unknown = Harness.Http("GET", Url + "enroll");
             Assert.Equal(404, unknown.Item1);
             Assert.Equal("{\"error\":\"Not found\"}", unknown.Item2);
@@ -89,6 +95,8 @@ namespace Security.Tests
         public void EnrollStoresTheUsersTemplateThroughTheApi()
         {
             Start();
+            // Without a user id no window opens, so no one else's finger is enrolled.
+            Assert.Equal("Missing or invalid userId", (string)Post("enroll", "{\"dedo\":\"indice\"}").Result["error"]);
             Assert.Equal("Enrollment window opened", (string)Post("enroll", "{\"userId\":7,\"dedo\":\"indice\"}").Result["message"]);
             for (int i = 0; i < 4; i++)
                 Scan("A");

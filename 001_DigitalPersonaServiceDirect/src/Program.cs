@@ -92,15 +92,24 @@ namespace DigitalPersonaServiceDirect
             
             try
             {
-                // Configurar CORS
-                context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+                // Configurar CORS: solo para la aplicacion web (el origen de la API) o paginas de este equipo
+                string origin = context.Request.Headers["Origin"];
+                if (origin != null && IsAllowedOrigin(origin))
+                {
+                    context.Response.Headers.Add("Access-Control-Allow-Origin", origin);
+                }
                 context.Response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
                 context.Response.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
                 context.Response.ContentType = "application/json";
 
                 string path = context.Request.Url.LocalPath;
                 
-                if (context.Request.HttpMethod == "OPTIONS")
+                if (origin != null && !IsAllowedOrigin(origin))
+                {
+                    context.Response.StatusCode = 403;
+                    responseString = "{\"error\":\"Origin not allowed\"}";
+                }
+                else if (context.Request.HttpMethod == "OPTIONS")
                 {
                     context.Response.StatusCode = 200;
                     responseString = "";
@@ -161,11 +170,12 @@ namespace DigitalPersonaServiceDirect
                         bool verificationCompleted = false;
 
                         var resetEvent = new System.Threading.ManualResetEvent(false);
+                        VerificationForm verificationForm = null;
                         
                         Thread t = new Thread(() =>
                         {
                             // USAR LA VENTANA OFICIAL DE VERIFICACIÓN CON DPFP
-                            var verificationForm = new VerificationForm();
+                            verificationForm = new VerificationForm();
                             verificationForm.TopMost = true;
                             verificationForm.WindowState = FormWindowState.Normal;
                             verificationForm.StartPosition = FormStartPosition.CenterScreen;
@@ -221,13 +231,17 @@ namespace DigitalPersonaServiceDirect
                         else
                         {
                             Console.WriteLine("[TIMEOUT] Timeout en verificación - cerrando ventana");
+                            if (verificationForm != null && verificationForm.IsHandleCreated)
+                            {
+                                verificationForm.BeginInvoke(new MethodInvoker(verificationForm.Close));
+                            }
                             responseString = "{\"success\":false,\"message\":\"Verification timeout - please try again\"}";
                         }
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine($"[ERROR] Error en verificación: {ex.Message}");
-                        responseString = $"{{\"success\":false,\"message\":\"Verification error: {ex.Message}\"}}";
+                        responseString = $"{{\"success\":false,\"message\":\"Verification error: {ex.Message.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"}}";
                     }
                 }
                 else if (path == "/enroll-candidato" && context.Request.HttpMethod == "POST")
@@ -242,10 +256,11 @@ namespace DigitalPersonaServiceDirect
                         string capturedTemplate = null;
                         bool enrollmentDone = false;
                         var enrollEvent = new ManualResetEvent(false);
+                        EnrollmentReturnForm enrollForm = null;
 
                         Thread t = new Thread(() =>
                         {
-                            var enrollForm = new EnrollmentReturnForm();
+                            enrollForm = new EnrollmentReturnForm();
                             enrollForm.TopMost = true;
                             enrollForm.WindowState = FormWindowState.Normal;
                             enrollForm.StartPosition = FormStartPosition.CenterScreen;
@@ -288,6 +303,11 @@ namespace DigitalPersonaServiceDirect
                         }
                         else
                         {
+                            // Tras el tiempo maximo la ventana se cierra: ninguna huella se captura despues
+                            if (!completed && enrollForm != null && enrollForm.IsHandleCreated)
+                            {
+                                enrollForm.BeginInvoke(new MethodInvoker(enrollForm.Close));
+                            }
                             responseString = "{\"success\":false,\"message\":\"Enrollment cancelled or timeout\"}";
                         }
                     }
@@ -363,7 +383,7 @@ namespace DigitalPersonaServiceDirect
                     }
                     catch (Exception ex)
                     {
-                        responseString = $"{{\"success\":false,\"message\":\"Error: {ex.Message.Replace("\"", "\\\"")}\"}}";
+                        responseString = $"{{\"success\":false,\"message\":\"Error: {ex.Message.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"}}";
                     }
                 }
                 else
@@ -375,7 +395,7 @@ namespace DigitalPersonaServiceDirect
             catch (Exception ex)
             {
                 Console.WriteLine($"[ERROR] Error en request: {ex.Message}");
-                responseString = $"{{\"error\":\"{ex.Message.Replace("\"", "\\\"")}\"}}";
+                responseString = $"{{\"error\":\"{ex.Message.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"}}";
                 context.Response.StatusCode = 500;
             }
             
@@ -421,7 +441,8 @@ namespace DigitalPersonaServiceDirect
             {
                 Console.WriteLine($"[ERROR] Error extrayendo candidatoId: {ex.Message}");
             }
-            return 0;
+            // Sin un candidatoId valido no se abre ninguna ventana
+            throw new ArgumentException("Missing or invalid candidatoId");
         }
 
         private static Dictionary<int, KeyValuePair<string, Template>> LoadCandidatoTemplates()
@@ -522,7 +543,16 @@ namespace DigitalPersonaServiceDirect
             {
                 Console.WriteLine($"[ERROR] Error extrayendo userId: {ex.Message}");
             }
-            return 1;
+            // Sin un userId valido no se abre ninguna ventana: no se enrola la huella de otra persona
+            throw new ArgumentException("Missing or invalid userId");
+        }
+
+        private static bool IsAllowedOrigin(string origin)
+        {
+            Uri uri, api;
+            return Uri.TryCreate(origin, UriKind.Absolute, out uri)
+                && (uri.IsLoopback || (Uri.TryCreate(Program.ApiUrl, UriKind.Absolute, out api)
+                    && api.GetLeftPart(UriPartial.Authority) == uri.GetLeftPart(UriPartial.Authority)));
         }
 
         private static string ExtractStringField(string json, string fieldName)
