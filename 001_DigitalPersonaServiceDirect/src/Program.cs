@@ -231,10 +231,7 @@ namespace DigitalPersonaServiceDirect
                         else
                         {
                             Console.WriteLine("[TIMEOUT] Timeout en verificación - cerrando ventana");
-                            if (verificationForm != null && verificationForm.IsHandleCreated)
-                            {
-                                verificationForm.BeginInvoke(new MethodInvoker(verificationForm.Close));
-                            }
+                            CloseWindow(verificationForm);
                             responseString = "{\"success\":false,\"message\":\"Verification timeout - please try again\"}";
                         }
                     }
@@ -303,10 +300,9 @@ namespace DigitalPersonaServiceDirect
                         }
                         else
                         {
-                            // Tras el tiempo maximo la ventana se cierra: ninguna huella se captura despues
-                            if (!completed && enrollForm != null && enrollForm.IsHandleCreated)
+                            if (!completed)
                             {
-                                enrollForm.BeginInvoke(new MethodInvoker(enrollForm.Close));
+                                CloseWindow(enrollForm);
                             }
                             responseString = "{\"success\":false,\"message\":\"Enrollment cancelled or timeout\"}";
                         }
@@ -324,6 +320,7 @@ namespace DigitalPersonaServiceDirect
                         bool verificationCompleted = false;
 
                         var resetEvent = new ManualResetEvent(false);
+                        CandidatoVerificationForm verForm = null;
 
                         var candidatoTemplates = LoadCandidatoTemplates();
 
@@ -335,7 +332,7 @@ namespace DigitalPersonaServiceDirect
                         {
                             Thread t = new Thread(() =>
                             {
-                                var verForm = new CandidatoVerificationForm(candidatoTemplates);
+                                verForm = new CandidatoVerificationForm(candidatoTemplates);
                                 verForm.TopMost = true;
                                 verForm.WindowState = FormWindowState.Normal;
                                 verForm.StartPosition = FormStartPosition.CenterScreen;
@@ -377,6 +374,10 @@ namespace DigitalPersonaServiceDirect
                             }
                             else
                             {
+                                if (!completed)
+                                {
+                                    CloseWindow(verForm);
+                                }
                                 responseString = "{\"success\":false,\"message\":\"Huella no reconocida o verificacion cancelada\"}";
                             }
                         }
@@ -545,6 +546,17 @@ namespace DigitalPersonaServiceDirect
             }
             // Sin un userId valido no se abre ninguna ventana: no se enrola la huella de otra persona
             throw new ArgumentException("Missing or invalid userId");
+        }
+
+        /// <summary>
+        /// Cierra, desde su propio hilo, una ventana cuyo tiempo de espera termino: no captura nada despues.
+        /// </summary>
+        private static void CloseWindow(Form form)
+        {
+            if (form != null && form.IsHandleCreated)
+            {
+                form.BeginInvoke(new MethodInvoker(form.Close));
+            }
         }
 
         private static bool IsAllowedOrigin(string origin)
