@@ -43,7 +43,7 @@ namespace DigitalPersonaServiceDirect
             this.SuspendLayout();
             
             // CloseButton
-            this.CloseButton.Anchor = (AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right));
+            this.CloseButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             this.CloseButton.DialogResult = DialogResult.OK;
             this.CloseButton.Location = new System.Drawing.Point(220, 75);
             this.CloseButton.Size = new System.Drawing.Size(75, 23);

@@ -24,7 +24,7 @@ namespace DigitalPersonaServiceDirect
             Plantillas = plantillas ?? new Dictionary<string, Template>();
         }
 
-        override protected void Process(Sample Sample)
+        protected override void Process(Sample Sample)
         {
             // With no stored prints, the scan skips matching and goes straight to enrollment, so
             // an empty or null dictionary never costs an extraction.

@@ -38,7 +38,7 @@ namespace DigitalPersonaServiceDirect
             base.Process(Sample);
 
             // Procesar la muestra
-            DPFP.FeatureSet features = ExtractFeatures(Sample, DataPurpose.Enrollment);
+            FeatureSet features = ExtractFeatures(Sample, DataPurpose.Enrollment);
             if (features != null)
             {
                 try
@@ -101,7 +101,7 @@ namespace DigitalPersonaServiceDirect
         /// <summary>
         /// Convierte un DPFP.Template a Base64
         /// </summary>
-        private string ConvertTemplateToBase64(DPFP.Template template)
+        private string ConvertTemplateToBase64(Template template)
         {
             // Returns null after reporting any serialization error, instead of throwing into
             // Process.

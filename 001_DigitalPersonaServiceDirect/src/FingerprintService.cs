@@ -29,7 +29,7 @@ namespace DigitalPersonaServiceDirect
             this.Visible = false;
             
             // FORZAR CREACION DEL HANDLE PARA INVOKE
-            IntPtr handle = this.Handle;
+            _ = this.Handle;
         }
 
         private void InitializeComponent()
@@ -133,7 +133,7 @@ namespace DigitalPersonaServiceDirect
                         Console.WriteLine($"[ENROLL] Abriendo ventana de enrollment para usuario: {userId}" +
                             (dedo != null ? $" dedo: {dedo}" : ""));
 
-                        serviceInstance.Invoke(new System.Windows.Forms.MethodInvoker(() =>
+                        serviceInstance.Invoke(new MethodInvoker(() =>
                         {
                             var enrollmentForm = new EnrollmentForm(userId, dedo);
                             enrollmentForm.WindowState = FormWindowState.Normal;
@@ -169,7 +169,7 @@ namespace DigitalPersonaServiceDirect
                         int verifiedUserId = -1;
                         bool verificationCompleted = false;
 
-                        var resetEvent = new System.Threading.ManualResetEvent(false);
+                        var resetEvent = new ManualResetEvent(false);
                         VerificationForm verificationForm = null;
                         
                         Thread t = new Thread(() =>
@@ -599,14 +599,12 @@ namespace DigitalPersonaServiceDirect
                 
                 // Capturar huella silenciosamente en el mismo proceso
                 var capture = new Capture();
-                bool captureComplete = false;
-                DPFP.Sample sample = null;
-                var captureEvent = new System.Threading.ManualResetEvent(false);
+                Sample sample = null;
+                var captureEvent = new ManualResetEvent(false);
                 
                 // Usar handler directo para captura en vivo
                 capture.EventHandler = new DirectCaptureHandler((capturedSample) => {
                     sample = capturedSample;
-                    captureComplete = true;
                     captureEvent.Set();
                 });
                 
@@ -644,9 +642,9 @@ namespace DigitalPersonaServiceDirect
                 foreach (var kvp in templates)
                 {
                     int userId = kvp.Key;
-                    DPFP.Template template = kvp.Value;
+                    Template template = kvp.Value;
                     
-                    DPFP.Verification.Verification.Result result = new DPFP.Verification.Verification.Result();
+                    Verification.Result result = new Verification.Result();
                     verificator.Verify(features, template, ref result);
                     
                     if (result.Verified)
@@ -666,9 +664,9 @@ namespace DigitalPersonaServiceDirect
             }
         }
 
-        internal static Dictionary<int, DPFP.Template> LoadTemplatesFromDatabase()
+        internal static Dictionary<int, Template> LoadTemplatesFromDatabase()
         {
-            var templates = new Dictionary<int, DPFP.Template>();
+            var templates = new Dictionary<int, Template>();
             
             try
             {
@@ -696,7 +694,7 @@ namespace DigitalPersonaServiceDirect
                                 // Decodificar base64 y deserializar template
                                 byte[] templateBytes = Convert.FromBase64String(usuario.Value);
                                 
-                                var template = new DPFP.Template();
+                                var template = new Template();
                                 using (var ms = new MemoryStream(templateBytes))
                                 {
                                     template.DeSerialize(ms);
@@ -778,9 +776,9 @@ namespace DigitalPersonaServiceDirect
             return PerformSilentVerification();
         }
 
-        private static Dictionary<int, DPFP.Template> LoadAllUserTemplates()
+        private static Dictionary<int, Template> LoadAllUserTemplates()
         {
-            var templates = new Dictionary<int, DPFP.Template>();
+            var templates = new Dictionary<int, Template>();
             
             try
             {
@@ -808,7 +806,7 @@ namespace DigitalPersonaServiceDirect
                         {
                             using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read))
                             {
-                                var template = new DPFP.Template();
+                                var template = new Template();
                                 template.DeSerialize(fs);
                                 templates[userId] = template;
                                 Console.WriteLine($"[INFO] Template cargado para usuario {userId}");
