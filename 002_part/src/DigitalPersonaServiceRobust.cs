@@ -250,17 +250,16 @@ public class DigitalPersonaServiceRobust : Form
         Console.WriteLine("[ENROLL] Simulando captura de huella...");
         
         // Simular captura exitosa
-        System.Threading.Thread.Sleep(2000);
+        Thread.Sleep(2000);
         
         // Un id por registro, aunque dos lleguen en el mismo tic del reloj
-        string templateData;
+        string templateUserId;
         lock (UserTemplates)
         {
             lastTicks = Math.Max(DateTime.Now.Ticks, lastTicks + 1);
-            templateData = lastTicks.ToString();
+            templateUserId = lastTicks.ToString();
         }
-        string templateUserId = templateData;
-        string base64Template = Convert.ToBase64String(Encoding.UTF8.GetBytes("SIMULATED_TEMPLATE_" + templateData));
+        string base64Template = Convert.ToBase64String(Encoding.UTF8.GetBytes("SIMULATED_TEMPLATE_" + templateUserId));
         
         SaveTemplate(templateUserId, base64Template);
         
@@ -311,7 +310,7 @@ public class DigitalPersonaServiceRobust : Form
         Console.WriteLine("[VERIFY] Simulando verificación de huella...");
         
         // Simular verificación exitosa
-        System.Threading.Thread.Sleep(1500);
+        Thread.Sleep(1500);
         
         lock (UserTemplates)
         {
